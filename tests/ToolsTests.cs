@@ -103,6 +103,12 @@ namespace Diagnosis.Tests
                 table.Rows[0].ItemArray);
             Assert.Equal(new object[] { false, "Missing.dll", "" }, table.Rows[1].ItemArray);
             Assert.Equal(2, Tools.EvaluateComputer().Tables.Count);
+
+            // An index of any other shape than one table is left out.
+            index.Tables.Add("Other");
+            index.WriteXml(Beside("Version.xml"), XmlWriteMode.WriteSchema);
+            Assert.Equal(2, Tools.EvaluateComputer().Tables.Count);
+            File.Delete(Beside("Version.xml"));
         }
     }
 }

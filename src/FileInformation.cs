@@ -1,3 +1,6 @@
+using System;
+using System.Runtime.InteropServices;
+
 namespace Diagnosis
 {
     public partial class Tools
@@ -39,11 +42,12 @@ namespace Diagnosis
             sProductName = QueryVersionValue(buffer, sBlock + "ProductName");
         }
 
-        private static string QueryVersionValue(byte[] buffer, string sSubBlock)
+        private static unsafe string QueryVersionValue(byte[] buffer, string sSubBlock)
         {
-            string sValue;
+            IntPtr pValue;
             uint len;
-            return Win32Imports.VerQueryValue(buffer, sSubBlock, out sValue, out len) ? sValue : string.Empty;
+            fixed (byte* pinned = buffer)
+                return Win32Imports.VerQueryValue(buffer, sSubBlock, out pValue, out len) ? Marshal.PtrToStringAnsi(pValue) : string.Empty;
         }
     }
 }

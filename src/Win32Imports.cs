@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace Diagnosis
@@ -29,11 +30,12 @@ namespace Diagnosis
 
         // the VerQueryValue function for managed code,
         // see http://www.pinvoke.net/default.aspx/version.VerQueryValue for details.
+        // pValue points into pBlock, so it is read while pBlock is pinned and is never freed.
         [DllImport("version.dll", EntryPoint = "VerQueryValue")]
         public static extern bool VerQueryValue(
                             byte[] pBlock,
                             string pSubBlock,
-                            out string pValue,
+                            out IntPtr pValue,
                             out uint len
         );
 

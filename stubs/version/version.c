@@ -94,6 +94,8 @@ static long find_version(const unsigned char *d, long n, long *size)
     return offset > 0 && IN(offset, *size) ? offset : 0;
 }
 
+/* Three times the resource: the text values that VerQueryValue hands out as UTF-8 are written
+ * after it, inside the caller's buffer. */
 int GetFileVersionInfoSize(const char *name, int *handle)
 {
     long n, size = 0, offset = 0;
@@ -102,7 +104,7 @@ int GetFileVersionInfoSize(const char *name, int *handle)
         offset = find_version(d, n, &size);
     free(d);
     *handle = 0;
-    return offset ? (int)size : 0;
+    return offset ? 3 * (int)size : 0;
 }
 
 int GetFileVersionInfo(const char *name, int handle, int length, unsigned char *buffer)
@@ -139,9 +141,9 @@ static int key_is(const unsigned char *b, const unsigned char *end, const char *
     return b + 8 + 2 * length <= end && rd16(b + 6 + 2 * length) == 0;
 }
 
-/* A text value comes back as a malloc'd UTF-8 copy, which Mono frees; any other value as a
- * pointer into the block. */
-int VerQueryValue(const unsigned char *base, const char *path, void **value, unsigned *length)
+/* A value comes back as a pointer into the caller's buffer: a text value as a UTF-8 copy past the
+ * end of the resource, at twice its own offset, so that no two copies overlap. */
+int VerQueryValue(unsigned char *base, const char *path, void **value, unsigned *length)
 {
     const unsigned char *b = base, *end = base + rd16(base), *child, *text;
     char *in, *out;
@@ -173,8 +175,8 @@ int VerQueryValue(const unsigned char *base, const char *path, void **value, uns
         ;
     in = (char *)text;
     in_left = 2 * n;
-    out = *value = calloc(4 * n + 1, 1);
-    out_left = 4 * n;
+    out = *value = memset(base + rd16(base) + 2 * (text - base), 0, 3 * n + 1);
+    out_left = 3 * n;
     cd = iconv_open("UTF-8", "UTF-16LE");
     iconv(cd, &in, &in_left, &out, &out_left);
     iconv_close(cd);

@@ -141,8 +141,8 @@ namespace Diagnosis
                     // An enum value with no case leaves d empty, and opening an empty subkey name
                     // returns the root itself, which reports true.
                     RegistryKey rootKey = Registry.ClassesRoot;
-                RegistryKey subKey = rootKey.OpenSubKey(d);
-                return (subKey != null);
+                using (RegistryKey subKey = rootKey.OpenSubKey(d))
+                    return (subKey != null);
             }
             catch
             {
@@ -386,8 +386,8 @@ namespace Diagnosis
                 string FileName = Application.StartupPath + "\\" + row["VI_COMPONENT"].ToString();
                 if (File.Exists(FileName))
                 {
-                    // If reading version info fails, the row's Installed and ProductVersion stay
-                    // DBNull rather than false.
+                    // If reading version info fails, the file still counts as installed, with an
+                    // empty ProductVersion.
                     try
                     {
                         string sProductVersion = string.Empty;
@@ -408,6 +408,8 @@ namespace Diagnosis
                     }
                     catch
                     {
+                        row[EvaluationColumns.ProductVersion] = string.Empty;
+                        row[EvaluationColumns.Installed] = true;
                     }
                 }
                 else

@@ -80,50 +80,50 @@ namespace Diagnosis
         {
             try
             {
-                string d = string.Empty;
+                string subKeyName = string.Empty;
                 // Each case maps to a ProgID key under HKEY_CLASSES_ROOT. The trailing CLSID
                 // subkey is opened so that a ProgID without a registered class counts as absent.
                 switch (ExternalApplicationName)
                 {
                     case ExternalApplication.AutoCAD:
-                        d = "AutoCAD.Application\\CLSID\\";
+                        subKeyName = "AutoCAD.Application\\CLSID\\";
                         break;
                     case ExternalApplication.AutoCAD_2004:
-                        d = "AutoCAD.Application.16\\CLSID\\";
+                        subKeyName = "AutoCAD.Application.16\\CLSID\\";
                         break;
                     case ExternalApplication.AutoVue19:
-                        d = "AUTOVUEX.AutoVueXCtrl.1\\CLSID\\";
+                        subKeyName = "AUTOVUEX.AutoVueXCtrl.1\\CLSID\\";
                         break;
                     case ExternalApplication.Excel:
-                        d = "Excel.Application\\CLSID\\";
+                        subKeyName = "Excel.Application\\CLSID\\";
                         break;
                     case ExternalApplication.Excel_2003:
-                        d = "Excel.Application.11\\CLSID\\";
+                        subKeyName = "Excel.Application.11\\CLSID\\";
                         break;
                     case ExternalApplication.OutLook:
-                        d = "Outlook.Application\\CLSID\\";
+                        subKeyName = "Outlook.Application\\CLSID\\";
                         break;
                     case ExternalApplication.OutLook_2003:
-                        d = "Outlook.Application.11\\CLSID\\";
+                        subKeyName = "Outlook.Application.11\\CLSID\\";
                         break;
                     case ExternalApplication.Word:
-                        d = "Word.Application\\CLSID\\";
+                        subKeyName = "Word.Application\\CLSID\\";
                         break;
                     case ExternalApplication.Word_2003:
-                        d = "Word.Application.11\\CLSID\\";
+                        subKeyName = "Word.Application.11\\CLSID\\";
                         break;
                     case ExternalApplication.MSProject:
                         // Unlike the other keys this path has no trailing separator, and
                         // OpenSubKey resolves it to the same subkey.
-                        d = "MSProject.Application\\CLSID";
+                        subKeyName = "MSProject.Application\\CLSID";
                         break;
                     case ExternalApplication.MSProject_2003:
-                        d = "MSProject.Application.11\\CLSID";
+                        subKeyName = "MSProject.Application.11\\CLSID";
                         break;     
                     case ExternalApplication.MSReportViewer:
                         // These two are detected by loading the component rather than by a
                         // registry key, so they return before the registry lookup.
-                        return IsReportViewerExit();
+                        return IsReportViewerExists();
                     case ExternalApplication.Acrobat:
                         return IsAcrobatExists();
                    }
@@ -138,10 +138,10 @@ namespace Diagnosis
                 catch
                 {
                 }
-                    // An enum value with no case leaves d empty, and opening an empty subkey name
-                    // returns the root itself, which reports true.
+                    // An enum value with no case leaves subKeyName empty, and opening an empty
+                    // subkey name returns the root itself, which reports true.
                     RegistryKey rootKey = Registry.ClassesRoot;
-                using (RegistryKey subKey = rootKey.OpenSubKey(d))
+                using (RegistryKey subKey = rootKey.OpenSubKey(subKeyName))
                     return (subKey != null);
             }
             catch
@@ -170,12 +170,12 @@ namespace Diagnosis
         {
             //Before perfoming any evalution add the Acrobat interop assembly so that we can query
             //Acrobat functionality
-            string s = Application.StartupPath + @"\Interop.Acrobat.dll";
+            string InteropFile = Application.StartupPath + @"\Interop.Acrobat.dll";
             // The interop assembly is written only when absent, so an existing copy is never
             // replaced. The folder must be writable on first run, otherwise this throws out of the
             // whole evaluation.
-            if (!File.Exists(s))
-                File.WriteAllBytes(s, Resources.Interop_Acrobat);
+            if (!File.Exists(InteropFile))
+                File.WriteAllBytes(InteropFile, Resources.Interop_Acrobat);
             
             //Create the dataset that holds the evaluation tables
             DataSet InformationDataSet = new DataSet("ComputerEvaluationResult");
@@ -261,8 +261,8 @@ namespace Diagnosis
         /// Loads a the report viewer control to know if 
         /// the same exists or not
         /// </summary>
-        /// <returns>boolean indicating whether report viewer exits or not</returns>
-        private static bool IsReportViewerExit()
+        /// <returns>boolean indicating whether report viewer exists or not</returns>
+        private static bool IsReportViewerExists()
         {
             try
             {
@@ -285,15 +285,15 @@ namespace Diagnosis
             {
                 // GetTypeFromProgID returns null for an unregistered ProgID. CreateInstance then
                 // throws, and that lands in the catch as "absent".
-                Type oType1 = Type.GetTypeFromProgID("AcroExch.App");
-                Type oType2 = Type.GetTypeFromProgID("AcroExch.AVDoc");
-                Type oType3 = Type.GetTypeFromProgID("AcroExch.PDDoc");
+                Type oAcroAppType = Type.GetTypeFromProgID("AcroExch.App");
+                Type oAcroAVDocType = Type.GetTypeFromProgID("AcroExch.AVDoc");
+                Type oAcroPDDocType = Type.GetTypeFromProgID("AcroExch.PDDoc");
 
                 // All three COM classes must be creatable for Acrobat to count as present. The
                 // instances are not released here.
-                Acrobat.CAcroApp oCAcroApp = (Acrobat.CAcroApp)Activator.CreateInstance(oType1);
-                Acrobat.CAcroAVDoc oCAcroAVDoc = (Acrobat.CAcroAVDoc)Activator.CreateInstance(oType2);
-                Acrobat.CAcroPDDoc oCAcroPDDoc = (Acrobat.CAcroPDDoc)Activator.CreateInstance(oType3);
+                Acrobat.CAcroApp oCAcroApp = (Acrobat.CAcroApp)Activator.CreateInstance(oAcroAppType);
+                Acrobat.CAcroAVDoc oCAcroAVDoc = (Acrobat.CAcroAVDoc)Activator.CreateInstance(oAcroAVDocType);
+                Acrobat.CAcroPDDoc oCAcroPDDoc = (Acrobat.CAcroPDDoc)Activator.CreateInstance(oAcroPDDocType);
                 return true;
             }
             catch

@@ -138,10 +138,9 @@ namespace Diagnosis
                 catch
                 {
                 }
-                    // An enum value with no case leaves subKeyName empty, and opening an empty
-                    // subkey name returns the root itself, which reports true.
-                    RegistryKey rootKey = Registry.ClassesRoot;
-                using (RegistryKey subKey = rootKey.OpenSubKey(subKeyName))
+                // An enum value with no case leaves subKeyName empty, and opening an empty
+                // subkey name returns the root itself, which reports true.
+                using (RegistryKey subKey = Registry.ClassesRoot.OpenSubKey(subKeyName))
                     return (subKey != null);
             }
             catch
@@ -430,9 +429,8 @@ namespace Diagnosis
         {
             // Files are listed before subfolders are walked, so each folder's files come before
             // those of its children. Any unreadable folder throws and aborts the whole scan.
-            string[] dir = Directory.GetFiles(DirectoryName);            
             //get the files
-            foreach (string f in dir)
+            foreach (string f in Directory.GetFiles(DirectoryName))
             {
                 DataRow row = DirectoryInformation.NewRow();
                 //set the filename, path and attributes
@@ -473,10 +471,9 @@ namespace Diagnosis
             }
 
             //now get the directories and recurse through it
-            string[] subDIrs = Directory.GetDirectories(DirectoryName);
             // This recurses with no depth limit. A directory link that points back to an ancestor
             // would repeat without end.
-            foreach (string directory in subDIrs)           
+            foreach (string directory in Directory.GetDirectories(DirectoryName))
                 PopulateDirectoryInfo(directory, ref DirectoryInformation);
         }
         #endregion

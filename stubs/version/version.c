@@ -142,7 +142,8 @@ static int key_is(const unsigned char *b, const unsigned char *end, const char *
 }
 
 /* A value comes back as a pointer into the caller's buffer: a text value as a UTF-8 copy past the
- * end of the resource, at twice its own offset, so that no two copies overlap. */
+ * end of the resource, at twice its own offset, so that no two copies overlap. An empty text value,
+ * which may end the resource and so have no room there, comes back as a static empty string. */
 int VerQueryValue(unsigned char *base, const char *path, void **value, unsigned *length)
 {
     const unsigned char *b = base, *end = base + rd16(base), *child, *text;
@@ -173,6 +174,11 @@ int VerQueryValue(unsigned char *base, const char *path, void **value, unsigned 
     }
     for (n = 0; rd16(b + 2) && text + 2 * n + 2 <= end && rd16(text + 2 * n); n++)
         ;
+    if (!n)
+    {
+        *value = "";
+        return 1;
+    }
     in = (char *)text;
     in_left = 2 * n;
     out = *value = memset(base + rd16(base) + 2 * (text - base), 0, 3 * n + 1);
